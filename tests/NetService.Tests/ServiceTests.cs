@@ -109,6 +109,21 @@ namespace NetService.Tests
         }
 
         [Fact]
+        public void SamplingStoresTheBatchPeakAfterSixtySeconds()
+        {
+            DateTime started = DateTime.Now;
+            TorteVio service = Start("7");
+            Thread.Sleep(62000);
+            Stop(service);
+            Access access = new Access();
+            try
+            {
+                Assert.Single(access.getData(started, DateTime.Now));
+            }
+            finally { access.Close(); }
+        }
+
+        [Fact]
         public void TheInstallerThatInstallutilFindsInstallsTorteVio()
         {
             Type installerType = typeof(TorteVio).Assembly.GetTypes().Single(t => t.GetCustomAttributes(typeof(RunInstallerAttribute), false).Cast<RunInstallerAttribute>().Any(a => a.RunInstaller));
