@@ -407,10 +407,9 @@ namespace NetService
                             return adapter;
                         }
                             //第一个有下载流量的网卡
-                        else if (statistics.BytesReceived > 0)
+                        else if (myNet == null && statistics.BytesReceived > 0)
                         {
                             myNet = adapter;
-                            break;
                         }
                     }
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -72,6 +73,37 @@ namespace NetService.Tests
                 Assert.Matches(@"^\d+\|\d+$", Send("getNetWork"));
             }
             finally { Stop(service); }
+        }
+
+        [Fact]
+        public void StartPicksTheWorkIdAdapterOverAnEarlierOneWithTraffic()
+        {
+            Ip("link add tvtest0 type veth peer name tvtest1");
+            try
+            {
+                Ip("link set tvtest1 up");
+                Ip("link set tvtest0 up");
+                while (NetworkInterface.GetAllNetworkInterfaces().Single(n => n.Id == "tvtest0").OperationalStatus != OperationalStatus.Up)
+                {
+                    Thread.Sleep(100);
+                }
+                SetReg("workId", "tvtest0");
+                TorteVio service = Start("7");
+                Stop(service);
+                Assert.Equal("tvtest0", ((NetworkInterface)typeof(TorteVio).GetField("adapter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Id);
+            }
+            finally
+            {
+                SetReg("workId", upAdapter);
+                Ip("link del tvtest0");
+            }
+        }
+
+        private static void Ip(string arguments)
+        {
+            Process ip = Process.Start(new ProcessStartInfo("ip", arguments) { UseShellExecute = false });
+            ip.WaitForExit();
+            Assert.Equal(0, ip.ExitCode);
         }
 
         [Fact]
