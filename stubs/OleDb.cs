@@ -71,7 +71,10 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery()
         {
-            return ToSqlite().ExecuteNonQuery();
+            using (SqliteCommand command = ToSqlite())
+            {
+                return command.ExecuteNonQuery();
+            }
         }
 
         internal SqliteCommand ToSqlite()
@@ -94,7 +97,10 @@ namespace System.Data.OleDb
 
         public int Fill(DataTable dataTable)
         {
-            return new SqliteDataAdapter(SelectCommand.ToSqlite()).Fill(dataTable);
+            using (SqliteCommand command = SelectCommand.ToSqlite())
+            {
+                return new SqliteDataAdapter(command).Fill(dataTable);
+            }
         }
     }
 }
