@@ -111,11 +111,11 @@ namespace NetService
             System.TimeSpan ts = endTime.Subtract(startTime);
             //相差的天时分秒
             timeNum = ts.Days;
-            // Window count examples: a 2-day 5-hour span gives 2*24+5 = 53 windows. A same-day
+            // Window count examples: a 2-day 5-hour span gives 2*24+5+1 = 54 windows. A same-day
             // 3h30m span gives 3+1 = 4 windows.
             if (timeNum > 0)
             {
-                timeNum = timeNum * 24 + (endTime - startTime).Hours;
+                timeNum = timeNum * 24 + (endTime - startTime).Hours + 1;
             }
             else
             {

@@ -66,5 +66,15 @@ namespace NetService.Tests
             Assert.Equal(new[] { 5.0, 1.0 }, rows.Select(r => r.up));
             Assert.Equal(new[] { 2.0, 0.5 }, rows.Select(r => r.down));
         }
+
+        [Fact]
+        public void GetFindOverMoreThanADayCoversTheLastPartialHour()
+        {
+            Insert(hour.AddHours(26).AddMinutes(5), 0, 0);
+            Insert(hour.AddHours(26).AddMinutes(25), 2097152, 1048576);
+            List<chartData> rows = access.getFind(hour, hour.AddHours(26).AddMinutes(30));
+            Assert.Equal(new[] { hour.AddHours(26).ToString() }, rows.Select(r => r.uptime));
+            Assert.Equal(new[] { 2.0 }, rows.Select(r => r.up));
+        }
     }
 }
