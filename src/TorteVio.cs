@@ -211,7 +211,7 @@ namespace NetService
                                       if (deleteNum > 120)
                                       {
                                           //删除超出保存天数的数据
-                                          sdb.deleteData("addtime<#" + dateTime.AddDays(LocalNet.Days*-1) + "#");
+                                          sdb.deleteData("addtime<#" + dateTime.AddDays(LocalNet.Days*-1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "#");
                                           sdb.Close();
                                           deleteNum = 0;
                                       }

@@ -1,7 +1,8 @@
 // Stand-in for the Jet 4.0 OLE DB provider (Mono's System.Data.OleDb is an empty shell). It holds
 // only the members that Access calls and hands the work on to SQLite through Mono.Data.Sqlite:
 // the Data Source names an SQLite file, ? placeholders are bound by position, a Jet #date# literal
-// is read as a date in the current culture, and dates are stored as sortable text.
+// is read in the invariant (US, month first) form whatever the culture, and dates are stored as
+// sortable text.
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
@@ -83,7 +84,7 @@ namespace System.Data.OleDb
             int next = 0;
             command.CommandText = Regex.Replace(commandText, @"\?|#([^#]*)#", match =>
             {
-                object value = match.Value == "?" ? Parameters.list[next++].Value : DateTime.Parse(match.Groups[1].Value);
+                object value = match.Value == "?" ? Parameters.list[next++].Value : DateTime.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 command.Parameters.Add(new SqliteParameter { Value = value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) : value });
                 return "?";
             });

@@ -15,7 +15,7 @@ namespace NetService.Tests
 
         public AccessTests()
         {
-            access.deleteData("addtime<#" + DateTime.Now.AddYears(1) + "#");
+            access.deleteData("addtime<#" + DateTime.Now.AddYears(1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "#");
         }
 
         public void Dispose()
@@ -35,7 +35,7 @@ namespace NetService.Tests
             Insert(dateTime.AddDays(-10));
             Insert(dateTime.AddDays(-6));
             Insert(dateTime);
-            access.deleteData("addtime<#" + dateTime.AddDays(7 * -1) + "#");
+            access.deleteData("addtime<#" + dateTime.AddDays(7 * -1).ToString(System.Globalization.CultureInfo.InvariantCulture) + "#");
             Assert.Equal(2, access.getData(dateTime.AddDays(-30), dateTime).Count);
         }
 
