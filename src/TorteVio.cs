@@ -339,9 +339,9 @@ namespace NetService
             // read and must match exactly, with no terminator.
             byte[] result = new byte[24];
             Socket myClientSocket = (Socket)clientSocket;
-             string clientIP = ((IPEndPoint)myClientSocket.RemoteEndPoint).Address.ToString();  
             try
             {
+             string clientIP = ((IPEndPoint)myClientSocket.RemoteEndPoint).Address.ToString();  
                 int receiveNumber = myClientSocket.Receive(result);
                 Read = Encoding.UTF8.GetString(result, 0, receiveNumber);
                 //根据值处理相应的事件 
@@ -349,7 +349,7 @@ namespace NetService
             }
             catch
             {
-                myClientSocket.Shutdown(SocketShutdown.Both);
+                try { myClientSocket.Shutdown(SocketShutdown.Both); } catch { }
                 myClientSocket.Close();
             }
         }

@@ -56,6 +56,7 @@ namespace NetService.Tests
         {
             using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
+                client.ReceiveTimeout = 5000;
                 client.Connect(IPAddress.Loopback, 25321);
                 client.Send(Encoding.UTF8.GetBytes(command));
                 byte[] reply = new byte[64];
@@ -127,6 +128,27 @@ namespace NetService.Tests
             try
             {
                 Assert.Equal("0", Send("bogus"));
+            }
+            finally { Stop(service); }
+        }
+
+        [Fact]
+        public void AClientThatResetsLeavesThePortAnswering()
+        {
+            TorteVio service = Start("7");
+            try
+            {
+                Socket waiting = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                waiting.Connect(IPAddress.Loopback, 25321);
+                Socket queued = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                queued.Connect(IPAddress.Loopback, 25321);
+                foreach (Socket client in new[] { queued, waiting })
+                {
+                    client.LingerState = new LingerOption(true, 0);
+                    client.Close();
+                    Thread.Sleep(300);
+                }
+                Assert.Matches(@"^\d+\|\d+$", Send("getNetWork"));
             }
             finally { Stop(service); }
         }
