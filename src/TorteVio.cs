@@ -26,8 +26,8 @@ namespace NetService
         /// Baseline counters for the per-second deltas. OnStart sets them before sampling starts,
         /// so the first delta covers one second rather than everything since boot.
         /// </summary>
-        public static long lodnumdown=0;
-        public static long lodnumup=0;
+        public static long oldnumdown=0;
+        public static long oldnumup=0;
         public static double upL;
         public static double downL;
         public static bool isOpenForm1 = false;
@@ -44,11 +44,11 @@ namespace NetService
         private NetworkInterface adapter;
         private string regPath = "SOFTWARE\\TorteVio";
         private string workId;
-        private static int serverProt = 25321;       //端口号
-        private static string Read;
+        private static int serverPort = 25321;       //端口号
+        private static string command;
         private static Socket serverSocket;
         //进行通数据的线程
-        private static Thread MyTd;
+        private static Thread sampleThread;
         private static Thread serverThread;
         /// <summary> 
         /// 必需的设计器变量。
@@ -74,10 +74,10 @@ namespace NetService
             {
                 LocalNet.Days = 30;
             }
-            bool is_w = true;
+            bool isWaiting = true;
             // OnStart does not return until an adapter is found and its counters are read,
             // retrying every second.
-            while (is_w)
+            while (isWaiting)
             {
                 try
                 {
@@ -89,7 +89,7 @@ namespace NetService
                         WebClient MyWebClient = new WebClient(); 
                        MyWebClient.DownloadString("http://www.baidu.com");
                     }
-                    adapter = GetTotalNet();
+                    adapter = FindAdapter();
                    if (adapter == null)
                    {
                        Thread.Sleep(1000);
@@ -98,18 +98,18 @@ namespace NetService
                    }
                    IPv4InterfaceStatistics statistics = adapter.GetIPv4Statistics();
                    //下载流量
-                   LocalNet.lodnumdown = statistics.BytesReceived;
+                   LocalNet.oldnumdown = statistics.BytesReceived;
                    //上传流量
-                   LocalNet.lodnumup = statistics.BytesSent;
-                   is_w = false;
+                   LocalNet.oldnumup = statistics.BytesSent;
+                   isWaiting = false;
                 }
                 catch  {
                     Thread.Sleep(1000);
                     continue;
                 }
              }
-            MyTd = new Thread(new ThreadStart(startGo));
-            MyTd.Start();
+            sampleThread = new Thread(new ThreadStart(sampleTraffic));
+            sampleThread.Start();
             //开端口通讯
             try
             {
@@ -117,7 +117,7 @@ namespace NetService
                 // sampling continues without the socket.
                 IPAddress ip = IPAddress.Parse("127.0.0.1");
                 serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                serverSocket.Bind(new IPEndPoint(ip, serverProt));  //绑定IP地址：端口  
+                serverSocket.Bind(new IPEndPoint(ip, serverPort));  //绑定IP地址：端口  
                 serverSocket.Listen(10);    //设定最多10个排队连接请求  
                 serverThread = new Thread(ListenClientConnect);
                 serverThread.Start();
@@ -137,15 +137,15 @@ namespace NetService
                 {
                     serverSocket.Close();
                 }
-                // MyTd needs no null check, because OnStart only returns after creating it.
-                MyTd.Abort();
+                // sampleThread needs no null check, because OnStart only returns after creating it.
+                sampleThread.Abort();
         }
 
         /// <summary>
         /// Samples every second and batches 60 samples, about a minute. Only the batch peak is
         /// written. Old rows are purged after every 121st write, roughly two hours.
         /// </summary>
-        private void startGo()
+        private void sampleTraffic()
         {
             //向access数据库中插入数据的临时存储变量 避免写入速度影响读取
             List<network> list = new List<network>();
@@ -166,13 +166,13 @@ namespace NetService
                       LocalNet.total_up = toSize(LocalNet.numup);
                       LocalNet.total = toSize(LocalNet.numdown + LocalNet.numup);
                       //当前下载- 上一秒传
-                      double numdown = (LocalNet.numdown - LocalNet.lodnumdown) * 8;
+                      double numdown = (LocalNet.numdown - LocalNet.oldnumdown) * 8;
                       //当前上传- 上一秒传
-                      double numup = (LocalNet.numup - LocalNet.lodnumup) * 8;
+                      double numup = (LocalNet.numup - LocalNet.oldnumup) * 8;
                       //当前上传
-                      LocalNet.lodnumup = LocalNet.numup;
+                      LocalNet.oldnumup = LocalNet.numup;
                       //当前下载
-                      LocalNet.lodnumdown = LocalNet.numdown;
+                      LocalNet.oldnumdown = LocalNet.numdown;
                       LocalNet.downL = Math.Round(numdown/1000/ 1000, 2);
                       LocalNet.upL = Math.Round(numup/1000/1000, 2);
                       LocalNet.down = toBps(numdown);
@@ -190,13 +190,13 @@ namespace NetService
                                       //去除高点以外的数据
                                       for (int i = list.Count - 1; i >= 0; i--)
                                       {
-                                          double idown = 0;
+                                          double rate = 0;
                                           foreach (network item in list)
                                           {
-                                              idown = list[i].up + list[i].down;
-                                              double idown1 = item.up + item.down;
+                                              rate = list[i].up + list[i].down;
+                                              double otherRate = item.up + item.down;
                                               //当前流量小于其它任一项时删除当前项
-                                              if (idown < idown1)
+                                              if (rate < otherRate)
                                               {
                                                   list.RemoveAt(i); //删除list[i]里索引为i的资料
                                                   break;
@@ -283,19 +283,19 @@ namespace NetService
         /// 2,500,000 gives "2.5 Mbps", and 1,010,000 gives "1010.0 Kbps". Larger values stay in
         /// Gbps.
         /// </summary>
-        private string toBps(double srcBytes)
+        private string toBps(double srcBits)
         {
             string[] units = { " Kbps", " Mbps", " Gbps" };
-            srcBytes = srcBytes / 1000;
+            srcBits = srcBits / 1000;
             for (int i = 0; i < units.Length; i++)
             {
-                if (srcBytes < 1024)
+                if (srcBits < 1024)
                 {
-                    return srcBytes.ToString("0.0") + units[i];
+                    return srcBits.ToString("0.0") + units[i];
                 }
-                srcBytes = srcBytes / 1000;
+                srcBits = srcBits / 1000;
             }
-            return srcBytes.ToString("0.0") + units[units.Length - 1];
+            return srcBits.ToString("0.0") + units[units.Length - 1];
         }
         /// <summary>
         /// Steps by 1024. Example: 1,572,864 gives "1.50 MB". Values past GB stay in GB.
@@ -343,9 +343,9 @@ namespace NetService
             {
              string clientIP = ((IPEndPoint)myClientSocket.RemoteEndPoint).Address.ToString();  
                 int receiveNumber = myClientSocket.Receive(result);
-                Read = Encoding.UTF8.GetString(result, 0, receiveNumber);
+                command = Encoding.UTF8.GetString(result, 0, receiveNumber);
                 //根据值处理相应的事件 
-                MyEvents(myClientSocket);
+                ReplyToCommand(myClientSocket);
             }
             catch
             {
@@ -353,11 +353,11 @@ namespace NetService
                 myClientSocket.Close();
             }
         }
-        private void MyEvents(Socket clientSocket)
+        private void ReplyToCommand(Socket clientSocket)
         {
             // "getNetWork" replies "down|up" in cumulative bytes. "setSaveTime" reloads SaveDays
             // and replies "1". Anything else gets "0". The connection closes after each reply.
-            switch (Read)
+            switch (command)
             {
                 case "getNetWork":
                     //发送流量信息
@@ -387,7 +387,7 @@ namespace NetService
         /// 优先取指定的网卡，否则取第一个有流量的网卡
         /// </summary>
         /// <returns></returns>
-        private NetworkInterface GetTotalNet()
+        private NetworkInterface FindAdapter()
         {
             try
             {

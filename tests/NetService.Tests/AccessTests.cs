@@ -29,7 +29,7 @@ namespace NetService.Tests
         }
 
         [Fact]
-        public void DeleteDataWithTheConditionThatStartGoBuildsRemovesOnlyOlderRows()
+        public void DeleteDataWithTheConditionThatSampleTrafficBuildsRemovesOnlyOlderRows()
         {
             DateTime dateTime = DateTime.Now;
             Insert(dateTime.AddDays(-10));
