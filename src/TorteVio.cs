@@ -333,24 +333,22 @@ namespace NetService
         /// 接收消息  
         /// </summary>  
         /// <param name="clientSocket"></param>  
-        private void ReceiveMessage(object clientSocket)
+        private void ReceiveMessage(Socket clientSocket)
         {
             // Only one Receive of up to 24 bytes is read. The command must arrive whole in that
             // read and must match exactly, with no terminator.
             byte[] result = new byte[24];
-            Socket myClientSocket = (Socket)clientSocket;
             try
             {
-             string clientIP = ((IPEndPoint)myClientSocket.RemoteEndPoint).Address.ToString();  
-                int receiveNumber = myClientSocket.Receive(result);
+                int receiveNumber = clientSocket.Receive(result);
                 command = Encoding.UTF8.GetString(result, 0, receiveNumber);
                 //根据值处理相应的事件 
-                ReplyToCommand(myClientSocket);
+                ReplyToCommand(clientSocket);
             }
             catch
             {
-                try { myClientSocket.Shutdown(SocketShutdown.Both); } catch { }
-                myClientSocket.Close();
+                try { clientSocket.Shutdown(SocketShutdown.Both); } catch { }
+                clientSocket.Close();
             }
         }
         private void ReplyToCommand(Socket clientSocket)
@@ -371,10 +369,10 @@ namespace NetService
                     catch{
                        LocalNet.Days = 30;
                     }
-                    clientSocket.Send(Encoding.UTF8.GetBytes(Convert.ToString("1")));
+                    clientSocket.Send(Encoding.UTF8.GetBytes("1"));
                     break;
                 default:
-                    clientSocket.Send(Encoding.UTF8.GetBytes(Convert.ToString("0")));
+                    clientSocket.Send(Encoding.UTF8.GetBytes("0"));
                     break;
             }
             clientSocket.Shutdown(SocketShutdown.Both);
