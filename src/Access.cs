@@ -21,7 +21,7 @@ namespace NetService
         public OleDbConnection getConn()
         {
             string mConnectionString = "Provider=Microsoft.Jet.OleDB.4.0;";
-            mConnectionString += "Data Source=" + AppDomain.CurrentDomain.BaseDirectory + "\\data.mdb";
+            mConnectionString += "Data Source=" + LocalNet.dataFile;
             OleDbConnection mConnection = new OleDbConnection(mConnectionString);
             return mConnection;
         }
